@@ -1,4 +1,4 @@
-using Nexus.Connector.Core;
+using Nexus.Connector.Windows;
 
 /// <summary>
 /// Initialisation de l'application (style moderne, DPI).
@@ -14,5 +14,15 @@ internal static class ApplicationConfiguration
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
         System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(new ConnectorHost(args.Contains("--minimized")));
     }
 }

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Nexus.Connector.Print;
+using Nexus.Connector.Printing;
 
 namespace Nexus.Connector.Api;
 

@@ -1,5 +1,3 @@
-using Nexus.Connector.Core;
-
 namespace Nexus.Connector.Windows;
 
 /// <summary>Formulaire de saisie du code d'activation.</summary>

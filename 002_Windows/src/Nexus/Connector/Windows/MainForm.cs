@@ -179,7 +179,7 @@ internal sealed class MainForm : Form
         _journal.EndUpdate();
     }
 
-    private static string Label(LocalOrderState state) => state switch
+    internal static string Label(LocalOrderState state) => state switch
     {
         LocalOrderState.Pending => "Reçue (accusé en cours)",
         LocalOrderState.ToPrint => "À imprimer",
