@@ -1,7 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the Nexus service, for trying and testing Nexus Connector on this machine.
 
-Keeps everything in memory and listens on 127.0.0.1 at the port given: python3 stubs/nexus_service.py PORT
+Keeps everything in memory and listens on 127.0.0.1 at the port given; with a file given too, its state
+is saved there after each request and read back at start, so a restart keeps pairings:
+    python3 stubs/nexus_service.py PORT [STATE.json]
 
 Connector routes, under /api/connector/v1/ (all but activate need "Authorization: Bearer <token>"):
   POST activate                 ActivationRequest -> ActivationResponse (codes valid once, 15 minutes)
@@ -14,13 +16,14 @@ Connector routes, under /api/connector/v1/ (all but activate need "Authorization
   POST token/rotate             a new token; the old one stops working
 Admin routes, under /admin/ (for a person or a test):
   POST codes {"store": name}                         -> {"code": ...}
-  POST orders {"lines": [{"name", "quantity", "unit_price_cents", "note"}], "note", "printer_name", "copies"}
+  POST orders {"lines": [{"name", "quantity", "unit_price_cents", "note"}], "note", "printer_name", "copies", "store"}
+                                                     for the store named, else the latest paired one
   POST orders/<ulid>/cancel                          a cancellation print job
   POST store {"open": true|false, "reasons": [...]}
   POST assignment {PosAssignment fields but version}  for the latest installation, version counted
   GET  state                                         what the connector sent, and the service's own state
 """
-import json, random, secrets, string, sys, threading, time
+import json, os, random, secrets, string, sys, threading, time
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -63,15 +66,15 @@ def activate(body, _):
             "token": token, "config": {"heartbeat_interval_s": 10, "poll_interval_s": 5, "channel": "stable"}}
 
 
-def pending_jobs():
-    return [j for j in state["print_jobs"].values() if j["status"] == "pending"]
+def pending_jobs(installation):
+    return [j for j in state["print_jobs"].values() if j["status"] == "pending" and j["store"] == installation["store"]]
 
 
 def heartbeat(body, installation):
     installation["heartbeats"] = (installation["heartbeats"] + [body])[-20:]
     store = state["store"]
-    return {"server_time": now(), "pending_orders": sum(o["status"] == "new" for o in state["orders"].values()),
-            "pending_print_jobs": len(pending_jobs()), "pos_assignment": installation["assignment"],
+    return {"server_time": now(), "pending_orders": len(new_orders(installation)),
+            "pending_print_jobs": len(pending_jobs(installation)), "pos_assignment": installation["assignment"],
             "store_status": {"can_order_now": store["open"], "display_state": "Ouvert" if store["open"] else "Fermé",
                              "reasons": store["reasons"]}}
 
@@ -90,6 +93,14 @@ def print_result(body, job_ulid):
             "action": "retry" if job["status"] == "pending" else "none"}
 
 
+def new_orders(installation):
+    return [without(o, "status", "store") for o in state["orders"].values() if o["status"] == "new" and o["store"] == installation["store"]]
+
+
+def without(item, *keys):
+    return {k: v for k, v in item.items() if k not in keys}
+
+
 def fail_missing():
     raise Failure(404, "not_found", "Élément inconnu.")
 
@@ -99,14 +110,15 @@ def place_order(body):
     number = str(101 + len(state["orders"]))
     order = {"ulid": ulid(), "number": number, "created_at": now(), "note": body.get("note"), "lines": lines,
              "total_cents": sum(l["quantity"] * l["unit_price_cents"] for l in lines)}
-    state["orders"][order["ulid"]] = dict(order, status="new")
-    add_job("order", order, body)
+    store = body.get("store") or list(state["installations"].values())[-1]["store"]
+    state["orders"][order["ulid"]] = dict(order, status="new", store=store)
+    add_job("order", order, dict(body, store=store))
     return order
 
 
 def add_job(kind, order, body):
     job = {"ulid": ulid(), "kind": kind, "printer_name": body.get("printer_name") or "", "copies": body.get("copies", 1),
-           "order": order, "status": "pending"}
+           "order": order, "status": "pending", "store": body["store"]}
     state["print_jobs"][job["ulid"]] = job
     return job
 
@@ -114,7 +126,7 @@ def add_job(kind, order, body):
 def cancel_order(order_ulid):
     order = state["orders"].get(order_ulid) or fail_missing()
     order["status"] = "cancelled"
-    return add_job("cancellation", {k: v for k, v in order.items() if k != "status"}, {})
+    return add_job("cancellation", without(order, "status", "store"), order)
 
 
 def assign(body):
@@ -158,9 +170,8 @@ def order_status(status):
 
 CONNECTOR = {
     ("POST", "heartbeat"): heartbeat,
-    ("GET", "orders/pending"): lambda b, i: {"orders": [{k: v for k, v in o.items() if k != "status"}
-                                                        for o in state["orders"].values() if o["status"] == "new"]},
-    ("GET", "print-jobs/pending"): lambda b, i: {"print_jobs": [{k: v for k, v in j.items() if k != "status"} for j in pending_jobs()]},
+    ("GET", "orders/pending"): lambda b, i: {"orders": new_orders(i)},
+    ("GET", "print-jobs/pending"): lambda b, i: {"print_jobs": [without(j, "status", "store") for j in pending_jobs(i)]},
     ("POST", "printers"): keep("printers"),
     ("POST", "catalog"): keep("catalog"),
     ("POST", "discovery"): keep("discovery", True),
@@ -191,11 +202,14 @@ class Handler(BaseHTTPRequestHandler):
             body = json.loads(self.rfile.read(length) or b"{}")
             with lock:
                 status, reply = 200, self.route(method, self.path.split("?")[0].strip("/"), body)
+                if len(sys.argv) > 2:
+                    with open(sys.argv[2], "w") as file:
+                        json.dump(state, file)
         except Failure as failure:
             status, reply = failure.status, {"error": {"code": failure.code, "message": str(failure)}}
         except (ValueError, KeyError, TypeError) as error:
             status, reply = 400, {"error": {"code": "bad_request", "message": f"Requête invalide : {error}"}}
-        data = json.dumps(reply, ensure_ascii=False, default=lambda o: sorted(o) if isinstance(o, set) else str(o)).encode()
+        data = json.dumps(reply, ensure_ascii=False).encode()
         self.send_response(status)
         self.send_header("Content-Type", "application/json; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
@@ -227,6 +241,9 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
+    if len(sys.argv) > 2 and os.path.exists(sys.argv[2]):
+        with open(sys.argv[2]) as saved:
+            state.update(json.load(saved))
     server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
     print(f"Nexus service stand-in on http://127.0.0.1:{server.server_port}", flush=True)
     server.serve_forever()

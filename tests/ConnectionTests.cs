@@ -23,7 +23,7 @@ public sealed class ConnectionTests
 
         var status = shop.Engine.Status;
         Assert.True(status.Online);
-        Assert.Equal("Pizzeria du Port", status.StoreName);
+        Assert.Equal(shop.StoreName, status.StoreName);
         Assert.Equal("Fermé", status.StoreStatus.DisplayState);
         Assert.Equal(new[] { "Fermé le lundi" }, status.StoreStatus.Reasons);
         Assert.NotNull(status.LastHeartbeat);

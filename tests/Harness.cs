@@ -61,11 +61,12 @@ public sealed class Shop : IDisposable
         Engine = new ConnectorEngine(new NexusApiClient(new HttpClient { BaseAddress = new Uri(service.Url) }), Store,
             new WindowsPrinterService(), PosSourceSettings.Load(Store));
         if (!activate) return;
-        Engine.ActivateAsync(service.Admin("codes", new { store = "Pizzeria du Port" }).GetProperty("code").GetString()!).Wait();
+        Engine.ActivateAsync(service.Admin("codes", new { store = StoreName }).GetProperty("code").GetString()!).Wait();
         // Every interval due at each cycle.
         Store.SetSetting("config", """{"heartbeat_interval_s":0,"poll_interval_s":0,"channel":"stable"}""");
     }
 
+    public string StoreName { get; } = "Pizzeria " + Guid.NewGuid().ToString("N").Substring(0, 6);
     public string Folder { get; }
     public string Spool { get; }
     public LocalStore Store { get; }
