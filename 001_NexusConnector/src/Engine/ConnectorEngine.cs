@@ -30,7 +30,7 @@ public sealed class ConnectorEngine
     private readonly LocalStore _store;
     private readonly WindowsPrinterService _printers;
     private readonly Dictionary<string, int> _attempts = new();
-    private DateTimeOffset? _lastHeartbeat, _lastPoll, _lastCatalogAttempt, _lastImportCheck;
+    private DateTimeOffset? _lastHeartbeat, _lastPoll, _lastCatalogAttempt;
     private StoreStatus? _storeStatus;
     private bool _online;
     private string? _lastError;
@@ -283,8 +283,7 @@ public sealed class ConnectorEngine
     /// <summary>What LISEZ-MOI.txt promises: the newest export dropped in the folder is read and sent.</summary>
     private async Task ReadImportFolderAsync(CancellationToken ct)
     {
-        if (ImportFolder is null || !_online || !Due(_lastImportCheck, 30) || !Directory.Exists(ImportFolder)) return;
-        _lastImportCheck = DateTimeOffset.UtcNow;
+        if (ImportFolder is null || !_online || !Directory.Exists(ImportFolder)) return;
         var file = new DirectoryInfo(ImportFolder).EnumerateFiles()
             .Where(f => f.Extension.ToLowerInvariant() is ".csv" or ".xlsx" && !f.Name.StartsWith("~$"))
             .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
