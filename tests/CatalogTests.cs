@@ -99,7 +99,7 @@ public sealed class CatalogTests
         var other = Path.Combine(folder, "notes.csv");
         File.WriteAllText(other, "date,remarque\r\n01/12,fermé\r\n");
         var error = Assert.Throws<AggregateException>(() => new CsvExportAdapter(other).GetProductsAsync(CancellationToken.None).Result).InnerException!;
-        Assert.Contains("n'est pas reconnu", error.Message);
+        Assert.Contains("non reconnu", error.Message);
         Assert.Contains("not a database", Assert.ThrowsAny<Exception>(() => SchemaInspector.Inspect(DatabaseSource.SqliteFile(other), 400)).Message);
     }
 

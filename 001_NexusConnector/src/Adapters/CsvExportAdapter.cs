@@ -32,7 +32,7 @@ public sealed class CsvExportAdapter : IPosAdapter
     {
         var table = Load();
         var mapping = CatalogMapper.Suggest(new[] { SchemaInspector.Read(table.TableName, table.CreateDataReader(), int.MaxValue) })
-            ?? throw new InvalidDataException($"« {Path.GetFileName(_path)} » n'est pas reconnu : l'en-tête doit nommer au moins la désignation et le prix des articles.");
+            ?? throw new InvalidDataException("fichier non reconnu : l'en-tête doit nommer au moins la désignation et le prix des articles.");
         return DatabaseAdapter.ReadProducts(table.CreateDataReader(), mapping);
     });
 

@@ -290,7 +290,7 @@ public sealed class ConnectorEngine
         var stamp = file is null ? null : $"{file.FullName}|{file.LastWriteTimeUtc.Ticks}";
         if (stamp is null || stamp == _store.GetSetting("import_last_file")) return;
         _store.SetSetting("import_last_file", stamp);
-        await GuardAsync("import_unrecognized", $"Export « {file!.Name} » non reconnu", async () =>
+        await GuardAsync("import_unrecognized", $"Export « {file!.Name} »", async () =>
         {
             var adapter = new CsvExportAdapter(file.FullName);
             await adapter.GetProductsAsync(ct);

@@ -43,6 +43,8 @@ internal sealed class OrderBoardForm : Form
             e.Cancel = true;
             Hide();
         };
+        // Listens from its creation, before the loop starts, so a new order shows its balloon even when started minimized.
+        Attach();
     }
 
     /// <summary>Follows the host's current engine, which an activation may have replaced.</summary>
