@@ -16,7 +16,7 @@ public sealed class CatalogTests
     public CatalogTests(NexusService service) => _service = service;
 
     /// <summary>A till's base: articles with a family key, the families, and a table of sales that is no catalogue.</summary>
-    public static void FillTill(DbConnection connection)
+    internal static void FillTill(DbConnection connection)
     {
         foreach (var sql in new[]
         {

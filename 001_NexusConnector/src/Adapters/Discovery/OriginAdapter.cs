@@ -27,7 +27,12 @@ public sealed class OriginAdapter : IPosAdapter
     public Task<PosDetectionResult> DetectSoftwareAsync(CancellationToken ct) =>
         Task.FromResult(new PosDetectionResult(!Origin.IsFile || File.Exists(Origin.Location), Origin.Kind.ToString(), null, Origin.Describe()));
 
-    public Task<ConnectionTestResult> TestConnectionAsync(CancellationToken ct) => Inner().TestConnectionAsync(ct);
+    public async Task<ConnectionTestResult> TestConnectionAsync(CancellationToken ct)
+    {
+        try { return await Inner().TestConnectionAsync(ct); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new ConnectionTestResult(false, ex.Message); }
+    }
+
     public Task<IReadOnlyList<PosCategory>> GetCategoriesAsync(CancellationToken ct) => Inner().GetCategoriesAsync(ct);
     public Task<IReadOnlyList<PosProduct>> GetProductsAsync(CancellationToken ct) => Inner().GetProductsAsync(ct);
     public Task<SubmitOrderResult> SubmitOrderAsync(NexusOrder order, CancellationToken ct) => Task.FromResult(SubmitOrderResult.NotSupported);
