@@ -16,6 +16,7 @@ internal sealed class ConnectorHost : ApplicationContext
     private MainForm? _main;
     private OrderBoardForm? _board;
     private readonly CancellationTokenSource _stop = new();
+    private readonly Task _loop;
     public LocalStore Store { get; }
     public WindowsPrinterService Printers { get; }
     public ConnectorEngine Engine { get; private set; }
@@ -55,7 +56,7 @@ internal sealed class ConnectorHost : ApplicationContext
         EnsureBoard();
         // Polling runs on a thread-pool thread and stops only through _stop, which only Quit
         // cancels.
-        _ = Task.Run(() => LoopAsync(_stop.Token));
+        _loop = Task.Run(() => LoopAsync(_stop.Token));
     }
 
     /// <summary>Demande le serveur et le code d'association, puis associe ce PC au magasin.</summary>
@@ -68,12 +69,12 @@ internal sealed class ConnectorHost : ApplicationContext
         {
             try
             {
-                // The server is saved before activation is tried, so a failed attempt still
-                // pre-fills it next time.
-                Store.SetSetting("server", dialog.Server);
                 // The engine is only swapped in after a successful activation; a failure leaves
                 // the running engine untouched.
                 var candidate = BuildEngine(dialog.Server);
+                // The server is saved once it is a valid address, before activation is tried, so a
+                // failed attempt still pre-fills it next time.
+                Store.SetSetting("server", dialog.Server);
                 var code = dialog.Code;
                 // Blocks the UI thread until activation finishes; running it on the pool keeps its
                 // continuations off this thread.
@@ -181,10 +182,10 @@ internal sealed class ConnectorHost : ApplicationContext
         var answer = MessageBox.Show("Quitter Nexus Connector ? Les nouvelles commandes ne seront plus imprimées sur ce PC.",
             "Nexus Connector", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
         if (answer != DialogResult.Yes) return;
-        // Stops the loop before the store is disposed; a cycle still running at that moment may
-        // yet use the store.
+        // Stops the loop and waits for a running cycle to end before the store is disposed.
         _stop.Cancel();
         _tray.Visible = false;
+        _loop.Wait();
         Store.Dispose();
         ExitThread();
     }

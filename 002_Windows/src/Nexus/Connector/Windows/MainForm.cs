@@ -161,13 +161,14 @@ internal sealed class MainForm : Form
                   + $", dernière synchro {(DateTimeOffset.TryParse(_host.Store.GetSetting("pos_last_sync_at"), out var last) ? last.ToLocalTime().ToString("dd/MM HH:mm") : "jamais")}") +
             (status.LastError is { } err ? $"\nDernière erreur : {err}" : "");
 
+        // The list is rebuilt from scratch each tick; the selected order is selected again.
+        var selected = _orders.SelectedItems.Count == 1 ? _orders.SelectedItems[0].Tag as string : null;
         _orders.BeginUpdate();
-        // The list is rebuilt from scratch each tick, so selection is lost every two seconds.
         _orders.Items.Clear();
         // Shows at most the 30 most recent orders; the journal below is limited to 100 entries.
         foreach (var o in _host.Store.Recent(30))
         {
-            var item = new ListViewItem(new[] { o.Number, Label(o.State), o.PrintJobUlid ?? "—" }) { Tag = o.Ulid };
+            var item = new ListViewItem(new[] { o.Number, Label(o.State), o.PrintJobUlid ?? "—" }) { Tag = o.Ulid, Selected = o.Ulid == selected };
             _orders.Items.Add(item);
         }
         _orders.EndUpdate();
