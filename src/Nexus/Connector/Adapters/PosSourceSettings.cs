@@ -103,7 +103,7 @@ public static class PosSourceSettings
         var mapping = JsonSerializer.Deserialize<CatalogMapping>(mapJson, Json);
         // The shadow copy lives in a "shadow" folder beside the local store file, so moving the
         // store moves the copy.
-        return new Discovery.OriginAdapter(origin, mapping, ShadowDirectory(store));
+        return new OriginAdapter(origin, mapping, ShadowDirectory(store));
     }
 
     private static IPosAdapter? LoadCsv(LocalStore store)

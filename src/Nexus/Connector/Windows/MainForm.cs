@@ -1,3 +1,5 @@
+using Nexus.Connector.Adapters;
+using Nexus.Connector.Adapters.Discovery;
 using Nexus.Connector.Printing;
 using Nexus.Connector.Storage;
 using System.Drawing;
@@ -111,7 +113,7 @@ internal sealed class MainForm : Form
         {
             var report = await _host.Engine.SyncCatalogFromPosAsync();
             MessageBox.Show(this,
-                _host.Engine.Adapter is Nexus.Connector.Adapters.StandaloneAdapter ? "Aucune source configurée : ouvrez « Catalogue de la caisse… »."
+                _host.Engine.Adapter is StandaloneAdapter ? "Aucune source configurée : ouvrez « Catalogue de la caisse… »."
                 : report.Unchanged ? $"Catalogue déjà à jour ({report.Products} produits)."
                 : $"Catalogue envoyé : {report.Products} produits, {report.Categories} familles.", Text);
         });
@@ -153,9 +155,9 @@ internal sealed class MainForm : Form
             $"Magasin : {status.StoreName ?? "—"}    État pour les clients : {status.StoreStatus?.DisplayState ?? "—"}    " +
             $"File locale : {status.LocalQueueDepth}    Dernier signal : {status.LastHeartbeat?.ToLocalTime().ToString("HH:mm:ss") ?? "—"}" +
             (status.StoreStatus is { Reasons.Count: > 0 } ? $"\nRaisons : {string.Join(", ", status.StoreStatus.Reasons)}" : "") +
-            "\nCatalogue : " + (_host.Engine.Adapter is Nexus.Connector.Adapters.StandaloneAdapter
+            "\nCatalogue : " + (_host.Engine.Adapter is StandaloneAdapter
                 ? (_host.Engine.DiscoveryRunning ? "recherche automatique en cours…" : "géré dans le portail Nexus")
-                : (_host.Engine.Adapter is Nexus.Connector.Adapters.Discovery.OriginAdapter origin
+                : (_host.Engine.Adapter is OriginAdapter origin
                     ? origin.Origin.Describe()
                     : $"lu dans la caisse ({_host.Engine.Adapter.Code})")
                   + $", dernière synchro {(DateTimeOffset.TryParse(_host.Store.GetSetting("pos_last_sync_at"), out var last) ? last.ToLocalTime().ToString("dd/MM HH:mm") : "jamais")}") +
