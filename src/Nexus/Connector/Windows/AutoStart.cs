@@ -19,7 +19,7 @@ internal static class AutoStart
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
         // Quoting keeps an install path with spaces as one argument; --minimized is passed at each
         // logon.
-        if (enabled) key.SetValue(Name, $"\"{System.Environment.ProcessPath}\" --minimized");
+        if (enabled) key.SetValue(Name, $"\"{Environment.ProcessPath}\" --minimized");
         else key.DeleteValue(Name, throwOnMissingValue: false);
     }
 }

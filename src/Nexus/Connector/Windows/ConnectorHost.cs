@@ -31,7 +31,7 @@ internal sealed class ConnectorHost : ApplicationContext
         Engine = BuildEngine(Store.GetSetting("server") ?? "https://shop-orders.example");
 
         var menu = new ContextMenuStrip();
-        menu.Items.Add("Commandes", null, (_, _) => ShowMain());
+        menu.Items.Add("Commandes", null, (_, _) => ShowBoard());
         menu.Items.Add("Réglages et diagnostic", null, (_, _) => ShowSettings());
         menu.Items.Add("Imprimer un ticket de test", null, async (_, _) => await Engine.PrintTestTicketAsync(null));
         menu.Items.Add(new ToolStripSeparator());
@@ -44,12 +44,12 @@ internal sealed class ConnectorHost : ApplicationContext
             ContextMenuStrip = menu,
             Visible = true
         };
-        _tray.DoubleClick += (_, _) => ShowMain();
+        _tray.DoubleClick += (_, _) => ShowBoard();
 
         // An unactivated PC opens the activation dialog first; the order window opens only when
         // activated and not started minimized.
         if (!Engine.IsActivated) PromptActivation(null);
-        else if (!minimized) ShowMain();
+        else if (!minimized) ShowBoard();
 
         // The board is created even when nothing is shown, so it exists before the polling loop
         // starts.
@@ -83,7 +83,7 @@ internal sealed class ConnectorHost : ApplicationContext
                 AutoStart.Set(true);
                 _tray.ShowBalloonTip(5000, "Nexus Connector",
                     $"PC associé à « {response.Installation.Store.Name} ». Les commandes seront imprimées automatiquement.", ToolTipIcon.Info);
-                ShowMain();
+                ShowBoard();
                 return;
             }
             catch (Exception ex)
@@ -148,7 +148,7 @@ internal sealed class ConnectorHost : ApplicationContext
         }
     }
 
-    private void ShowMain()
+    private void ShowBoard()
     {
         EnsureBoard();
         _board!.Attach();

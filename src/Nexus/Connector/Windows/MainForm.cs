@@ -1,5 +1,6 @@
 using Nexus.Connector.Adapters;
 using Nexus.Connector.Adapters.Discovery;
+using Nexus.Connector.Engine;
 using Nexus.Connector.Printing;
 using Nexus.Connector.Storage;
 using System.Drawing;
@@ -26,7 +27,7 @@ internal sealed class MainForm : Form
     public MainForm(ConnectorHost host)
     {
         _host = host;
-        Text = "Nexus Connector 1.4.1";
+        Text = "Nexus Connector " + ConnectorEngine.Version;
         StartPosition = FormStartPosition.CenterScreen;
         ClientSize = new Size(800, 640);
         Icon = SystemIcons.Application;
@@ -169,10 +170,7 @@ internal sealed class MainForm : Form
         _orders.Items.Clear();
         // Shows at most the 30 most recent orders; the journal below is limited to 100 entries.
         foreach (var o in _host.Store.Recent(30))
-        {
-            var item = new ListViewItem(new[] { o.Number, Label(o.State), o.PrintJobUlid ?? "—" }) { Tag = o.Ulid, Selected = o.Ulid == selected };
-            _orders.Items.Add(item);
-        }
+            _orders.Items.Add(new ListViewItem(new[] { o.Number, Label(o.State), o.PrintJobUlid ?? "—" }) { Tag = o.Ulid, Selected = o.Ulid == selected });
         _orders.EndUpdate();
 
         _journal.BeginUpdate();
